@@ -168,7 +168,7 @@ static class Program {
 /// fields from the signed payload.
 /// </summary>
 sealed class Release {
-  const string Host = "https://updates.example/downloads/";
+  const string Host = "https://downloads.example/downloads/";
   const string Modulus = "pE5Pj49oUEhX5M9b/iWSGIB9/miDbaKh0GY5YrVBIjwtKxdM8HRAamZ53pIQw8VhSoawuFFzgdxYxUrpg8iab8RXVMRRcWudWEx5XaEjnlREQgvXZVGpSgd6CNE1g2eJ4jSjyqYSO/aqNA5FN6ffF9CbqD0e3PetvR3a6+ycMltMkL+1sKt+C7vCyOb7f+r+v8PlHKZs5kigX1AIeHKMc8G6R+1kevx39cjmxbTSgAm6NYsxuesnPxqpEGblScPgl4ly3MEzZ5nppYfh/Bh4NErEI9YCSGBDxqpacXl3QMl64hBe8MwUwyZ+Rh6L4KSWZSWenoFWhN7zjeydqAmjKg/n70vNhAyest34DSHko8uZijrsC9iqZ/XMB2gaaJzJfGt1J7jWrRFcIFkSbl3GUQwrK3Xg3avBDNeJyS5WcA6T9DBfsnX/YYThBawZoz8LRm25RVgktPDXqMVy8cf/ZAwd/U+LQ3k4SZ4l2Ey2qDd+d7dUI+aIvP5VxCVt0+zV";
   internal Version Version;
   internal DownloadTarget Full;
@@ -216,7 +216,8 @@ sealed class Release {
     // to a key container.
     using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24) { Flags = CspProviderFlags.CreateEphemeralKey })) {
       rsa.PersistKeyInCsp = false;
-      rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(Modulus), Exponent = new byte[] { 1, 0, 1 } });
+      // TALDARIA_UPDATE_KEY lets a test update host sign with its own key; unset, the built-in key is used.
+      rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(Environment.GetEnvironmentVariable("TALDARIA_UPDATE_KEY") ?? Modulus), Exponent = new byte[] { 1, 0, 1 } });
       Require(rsa.VerifyData(payload, "SHA256", Convert.FromBase64String(release.signature)), "工作台更新签名无效，已停止。");
     }
     string[] lines = Encoding.ASCII.GetString(payload).Split('\n');
