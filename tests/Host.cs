@@ -16,17 +16,17 @@ internal static class Host
 
     static Host()
     {
-        Shell("serve");
-        Shell("publish", "1.2.0");
-        Shell("publish", "1.3.0", "1.2.0");
+        Shell(Path.Combine(Stubs, "serve"), "");
+        Shell(Path.Combine(Stubs, "publish"), "1.2.0");
+        Shell(Path.Combine(Stubs, "publish"), "1.3.0 1.2.0");
         Environment.SetEnvironmentVariable("TALDARIA_UPDATE_KEY", File.ReadAllText(Path.Combine(Stubs, "state", "modulus")).Trim());
         // Program.OpenFolder finds the Explorer stand-in on PATH.
         Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    internal static string Shell(string command, params string[] args)
+    internal static string Shell(string command, string args)
     {
-        var start = new ProcessStartInfo(Path.Combine(Stubs, command), string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo(command, args) { UseShellExecute = false, RedirectStandardOutput = true };
         using (var process = Process.Start(start))
         {
             string output = process.StandardOutput.ReadToEnd();
@@ -34,6 +34,17 @@ internal static class Host
             if (process.ExitCode != 0) throw new InvalidOperationException(command + " failed: " + output);
             return output;
         }
+    }
+
+    /// <summary>
+    /// A manifest signed with the stand-in host's key, as stubs/publish signs it.
+    /// </summary>
+    internal static string Sign(string payload)
+    {
+        string file = Path.Combine(Folder(), "payload");
+        File.WriteAllText(file, payload);
+        Shell("openssl", "dgst -sha256 -sign " + Path.Combine(Stubs, "state", "key.pem") + " -out " + file + ".sig " + file);
+        return "{\"payload\": \"" + Convert.ToBase64String(File.ReadAllBytes(file)) + "\", \"signature\": \"" + Convert.ToBase64String(File.ReadAllBytes(file + ".sig")) + "\"}";
     }
 
     internal static string Folder()
