@@ -24,7 +24,7 @@ internal static class Host
         Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    internal static string Shell(string command, string args)
+    internal static void Shell(string command, string args)
     {
         var start = new ProcessStartInfo(command, args) { UseShellExecute = false, RedirectStandardOutput = true };
         using (var process = Process.Start(start))
@@ -32,7 +32,6 @@ internal static class Host
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0) throw new InvalidOperationException(command + " failed: " + output);
-            return output;
         }
     }
 
