@@ -76,10 +76,9 @@ internal sealed class Install
 
     internal DownloadTarget Select()
     {
-        var releaseData = ReleaseInfo;
         // Picks the patch only if it exists and both the installed version and the executable hash
         // equal its recorded base; otherwise it picks the full package.
-        return releaseData.Patch != null && current.ToString() == releaseData.Previous && HashFile(exe) == releaseData.PreviousExe ? releaseData.Patch : releaseData.Full;
+        return ReleaseInfo.Patch != null && current.ToString() == ReleaseInfo.Previous && HashFile(exe) == ReleaseInfo.PreviousExe ? ReleaseInfo.Patch : ReleaseInfo.Full;
     }
 
     internal string Fetch(DownloadTarget target, Action<FastDownload> active, Action<long, long> progress)

@@ -61,18 +61,17 @@ static class Program {
           install.Apply(target, delegate {});
           Print("INSTALLED " + release.Version);
         } else {
-          Action quiesce = null;
           using (Process parent = Process.GetProcessById(int.Parse(args[3]))) {
             // The process in args[3] must be the workbench executable inside this same root before
             // anything is applied.
             Release.Require(string.Equals(parent.MainModule.FileName, Path.Combine(root, "TaldariaWorkbench.exe"), StringComparison.OrdinalIgnoreCase), "目标工作台不匹配。");
             // Apply calls this callback, which prints READY and then waits up to 120 seconds for
             // the workbench to exit; exiting is set only when it has.
-            install.Apply(target, quiesce ?? (quiesce = delegate {
+            install.Apply(target, delegate {
               Print("READY");
               Release.Require(parent.WaitForExit(120000), "工作台仍在运行，请保存工作后重试。");
               exiting = true;
-            }));
+            });
           }
           // Reached only if Apply returned without throwing.
           Restart(root);
