@@ -171,7 +171,7 @@ internal sealed class FastDownload
                     string etag = response.Headers[HttpResponseHeader.ETag];
                     // Requires a quoted tag of 2 to 256 characters with no control characters. A
                     // weak tag beginning W/ fails the first-character test.
-                    if (string.IsNullOrEmpty(etag) || etag.Length < 2 || etag.Length > 256 || etag[0] != '"' || etag[etag.Length - 1] != '"' || etag.Any(character => char.IsControl(character)))
+                    if (string.IsNullOrEmpty(etag) || etag.Length < 2 || etag.Length > 256 || etag[0] != '"' || etag[etag.Length - 1] != '"' || etag.Any(char.IsControl))
                         throw new DownloadChangedException("官网未提供安全续传标识，请使用官网浏览器下载。");
                     using (var stream = response.GetResponseStream())
                         if (stream.ReadByte() < 0 || stream.ReadByte() >= 0)
