@@ -23,7 +23,7 @@ internal sealed class DownloadWindow : Form
     private readonly ProgressBar progress;
     private readonly Button download;
     private readonly Button browse;
-    private readonly Button cancel;
+    private readonly Button pause;
     private readonly Button upgrade;
     /// <summary>
     /// Engine that pause and closing can cancel; set directly for plain downloads or through the
@@ -45,7 +45,7 @@ internal sealed class DownloadWindow : Form
         progress = new ProgressBar();
         download = new Button();
         browse = new Button();
-        cancel = new Button();
+        pause = new Button();
         upgrade = new Button();
         Text = "晨光工作台 · 加速下载";
         ClientSize = new Size(610, 350);
@@ -75,10 +75,10 @@ internal sealed class DownloadWindow : Form
         state.Bounds = new Rectangle(25, 245, 560, 45);
         download.Text = "开始下载"; download.Bounds = new Rectangle(370, 301, 215, 35);
         download.BackColor = Color.FromArgb(93, 105, 235); download.ForeColor = Color.White;
-        cancel.Text = "暂停"; cancel.Bounds = new Rectangle(245, 301, 110, 35); cancel.Enabled = false;
+        pause.Text = "暂停"; pause.Bounds = new Rectangle(245, 301, 110, 35); pause.Enabled = false;
         // Only requests cancellation; the awaiting handler ends through its
         // OperationCanceledException branch.
-        cancel.Click += delegate { if (active != null) { state.Text = "正在暂停，下载进度会保留…"; active.Cancel(); } };
+        pause.Click += delegate { if (active != null) { state.Text = "正在暂停，下载进度会保留…"; active.Cancel(); } };
         upgrade.Text = "更新已有工作台"; upgrade.Bounds = new Rectangle(25, 301, 190, 35);
         upgrade.Click += delegate
         {
@@ -102,7 +102,7 @@ internal sealed class DownloadWindow : Form
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "保存目录无效", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             // Controls are locked before the first await so a second click or folder change cannot
             // overlap a run.
-            busy = true; upgrade.Enabled = download.Enabled = browse.Enabled = directory.Enabled = false; cancel.Enabled = false;
+            busy = true; upgrade.Enabled = download.Enabled = browse.Enabled = directory.Enabled = false; pause.Enabled = false;
             // initial stays -1 until the first report arrives.
             Stopwatch timer = Stopwatch.StartNew(); long initial = -1;
             Action<long, long> report = delegate(long done, long total)
@@ -137,13 +137,13 @@ internal sealed class DownloadWindow : Form
                     // The size is rounded up to whole megabytes, so 12.3 MB is shown as 13.
                     if (MessageBox.Show(this, "从 V" + installed + " 更新到 V" + release.Version + "，约 " + Math.Ceiling(target.Length / 1000000.0) + " MB。\n请保存工作并退出原工作台。更新成功后会重新打开工作台。", "晨光工作台", MessageBoxButtons.OKCancel) != DialogResult.OK) { state.Text = "已取消更新。"; return; }
                 }
-                cancel.Enabled = true; state.Text = "正在连接下载服务器…";
+                pause.Enabled = true; state.Text = "正在连接下载服务器…";
                 if (job != null)
                 {
                     await Task.Run(delegate { return job.Fetch(target, delegate(FastDownload engine) { active = engine; }, report); });
                     // Pausing is turned off before applying, so only the fetch step can be
                     // cancelled.
-                    cancel.Enabled = false; active = null; state.Text = "正在校验并安装，请勿关闭或断电…";
+                    pause.Enabled = false; active = null; state.Text = "正在校验并安装，请勿关闭或断电…";
                     await Task.Run(delegate { job.Apply(target, delegate { }); });
                     state.Text = "已更新至 V" + release.Version;
                     // Close is posted rather than called, so it runs after the finally block has
@@ -162,12 +162,12 @@ internal sealed class DownloadWindow : Form
             {
                 // In update mode the folder box stays locked because it shows the installation
                 // folder.
-                active = null; busy = false; upgrade.Enabled = download.Enabled = browse.Enabled = true; directory.Enabled = root == null; cancel.Enabled = false;
+                active = null; busy = false; upgrade.Enabled = download.Enabled = browse.Enabled = true; directory.Enabled = root == null; pause.Enabled = false;
             }
         };
         // While busy, the first close is refused and turned into a pause request; the window
         // closes only on a later attempt once the run has ended.
         FormClosing += delegate (object sender, FormClosingEventArgs args) { if (busy) { args.Cancel = true; if (active != null) active.Cancel(); if (active != null) state.Text = "正在暂停，保留进度后可以关闭窗口。"; } };
-        Controls.AddRange(new Control[] { title, summary, location, directory, browse, progress, progressText, state, download, cancel, upgrade });
+        Controls.AddRange(new Control[] { title, summary, location, directory, browse, progress, progressText, state, download, pause, upgrade });
     }
 }
