@@ -41,7 +41,7 @@ public class FastDownloadTests
         var target = new DownloadTarget(served.Url.AbsoluteUri, served.Name, served.Length, new string('0', 64));
         string folder = Host.Folder();
         Assert.Throws<DownloadChangedException>(() => new FastDownload(target, folder, null).Run());
-        Assert.Empty(Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(file => Path.GetFileName(file) != "download.lock"));
+        Assert.DoesNotContain(Directory.GetFiles(folder, "*", SearchOption.AllDirectories), file => Path.GetFileName(file) != "download.lock");
     }
 
     [Fact]
